@@ -516,7 +516,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
         private void ValidateParameters()
         {
             System.Console.WriteLine("Validate uplink parameters");
-            if (FramePackingOption.Fixed == this._m.FramePacking)
+            if (FramePackingOption.Packed == this._m.FramePacking)
             {
                 int maxSWLinkRate = 480;
                 int macSW = 2 * (int)this._m.SampleWidth * (int)this._m.OverSamplingRatio;

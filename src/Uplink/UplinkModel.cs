@@ -170,7 +170,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 			{
 				_destination = value;
 				this.IsDirty = true;
-				ModelHasChanged( this, new UplinkEventArgs( UplinkParam.Destination ) );
+				ModelHasChanged( this, new UplinkEventArgs( UplinkParam.DestinationType ) );
 			}
 		}
 		#region Enumerations

@@ -17,7 +17,7 @@ namespace UplinkCapture.Tests
     {
         private readonly HgController _card = new HgController();
         private readonly MessageMonitorModel _messages = new MessageMonitorModel();
-        private readonly ManualResetEvent _captureComplete = new ManualResetEvent(false);
+        private readonly Semaphore _captureComplete = new Semaphore(0, int.MaxValue);
 
         private UplinkController NewUplink(HgController card)
         {
@@ -25,7 +25,7 @@ namespace UplinkCapture.Tests
             uplink.MessageMonitorModel = _messages;
             uplink.StatusMonitorModel = new StatusMonitorModel();
             uplink.SetHardwareSystem(card);
-            uplink.OnULCaptureCompleteEvent += delegate { _captureComplete.Set(); };
+            uplink.OnULCaptureCompleteEvent += delegate { _captureComplete.Release(); };
             return uplink;
         }
 
@@ -86,8 +86,10 @@ namespace UplinkCapture.Tests
             foreach (Action set in setters)
                 Assert.Throws<ApplicationException>(set);
 
-            uplink.OperatingState = false;
+            // Capture can still be switched off during C&M receive.
             uplink.OnCAndMReceiveActiveChanged(this, new CAndMReceiveActiveChangedEventArgs(true));
+            uplink.OperatingState = false;
+            Assert.False(uplink.OperatingState);
             foreach (Action set in setters)
                 Assert.Throws<ApplicationException>(set);
             Assert.Throws<ApplicationException>(() => uplink.OperatingState = true);
@@ -258,6 +260,8 @@ namespace UplinkCapture.Tests
         {
             UplinkController uplink = NewUplink(Rate.QuarterRate);
             uplink.DestinationType = DestinationTypeEnum.Ber;
+            uplink.DestinationType = DestinationTypeEnum.Hdd;
+            uplink.DestinationType = DestinationTypeEnum.Ber;
             uplink.IsProcessing = true;
             uplink.OperatingState = true;
             uplink.Start();
@@ -267,7 +271,9 @@ namespace UplinkCapture.Tests
             Message result = _messages.Messages.Single();
             Assert.Equal(MessageType.Completion, result.Type);
             Assert.Contains(" 393216 samples", result.Text); // three 512 KiB pages
+            // The listeners are told once, however often BER was selected.
             Assert.True(_captureComplete.WaitOne(10000));
+            Assert.False(_captureComplete.WaitOne(1000));
         }
 
         [Fact]
@@ -278,6 +284,7 @@ namespace UplinkCapture.Tests
             uplink.IsProcessing = true;
             uplink.OperatingState = true;
             Assert.True(VsaController.Instance.IsRunning);
+            Assert.True(uplink.DataAvailable);
             CapturePages(uplink, 2);
             Assert.Equal(262144, VsaController.Instance.SamplesReceived); // two 512 KiB pages
             uplink.OperatingState = false;

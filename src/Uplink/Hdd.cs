@@ -50,8 +50,16 @@ namespace Agilent.BasebandStudio.N5103.Uplink
         }
         public event HddCompleteHandler OnHddComplete;
 
+        /// <summary>
+        /// Closes a capture file that CloseFile did not close.
+        /// </summary>
         public new void Dispose()
         {
+            if (_FHandle.ToInt32() > 0)
+            {
+                SystemAPI.CloseHandle(_FHandle);
+                _FHandle = IntPtr.Zero;
+            }
         }
 
         /// <summary>
@@ -201,6 +209,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
             SystemAPI.SetEndOfFile(_FHandle);
             SystemAPI.SetFilePointer(_FHandle, 0, System.IO.SeekOrigin.Begin);
             SystemAPI.CloseHandle(_FHandle);
+            _FHandle = IntPtr.Zero;
 
             if (OnHddComplete != null)
                 OnHddComplete(this, EventArgs.Empty);

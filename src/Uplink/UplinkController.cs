@@ -487,7 +487,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                 {
                     if (this.IsProcessing )
                     {
-                        if(this._isCMCapturing)
+                        if(value && this._isCMCapturing)
                             throw new ApplicationException("Cannot start uplink capture while C&M receive is in progress.");                    
                         if (value)
                         {
@@ -499,6 +499,9 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                     {
                         ((BerController)_curDest).UplinkOperatingStateChanged(value);
                     }
+
+                    // Start reads the new state from the model to prepare the capture.
+                    _m.OperatingState = value;
                     
                     if(_curDest is VsaController && IsProcessing)
                     {
@@ -507,8 +510,6 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                         else
                             Stop();
                     }
-
-                    _m.OperatingState = value;
                 }
             }
         }
@@ -623,6 +624,8 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                 _hgController.StreamOutput = PVD_Mask.StreamingOn;
                 _hgController.StreamOutput = PVD_Mask.StreamingOff;                
 
+                // The BER controller is shared, so an earlier subscription is dropped first.
+                ((BerController)_curDest).OnBerComplete -= new BerCompleteHandler(OnCaptureCompleteEvent);
                 ((BerController)_curDest).OnBerComplete += new BerCompleteHandler(OnCaptureCompleteEvent);
 
                 // Pushes the current OSR and width into the BER controller, since it keeps its own
@@ -681,6 +684,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                         _curDest = _berController;
                         _hgController.StreamOutput = PVD_Mask.StreamingOn;
 
+                        ((BerController)_curDest).OnBerComplete -= new BerCompleteHandler(OnCaptureCompleteEvent);
                         ((BerController)_curDest).OnBerComplete += new BerCompleteHandler(OnCaptureCompleteEvent);
                     }
                     else

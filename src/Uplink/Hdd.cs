@@ -53,7 +53,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
         /// <summary>
         /// Closes a capture file that CloseFile did not close.
         /// </summary>
-        public new void Dispose()
+        public void Dispose()
         {
             if (_FHandle.ToInt32() > 0)
             {
@@ -119,7 +119,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                 // only the first l + 1 = 0 characters.
                 int k = t.IndexOf(@"\", 2);
                 int l = t.IndexOf(@"\", k + 1);
-                mPath = t.Substring(0, l + 1); ;
+                mPath = t.Substring(0, l + 1);
             }
             else { return ""; }
 

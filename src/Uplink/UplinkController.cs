@@ -247,7 +247,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
             _waveformSize = numberOfSamples * 4;
             // Rounds up so that the last partial page is still allocated. 16,000,000 bytes /
             // 2,097,152 gives 7.63, so 8 pages.
-            _numPages = Convert.ToInt32(Math.Ceiling((double) _waveformSize / (double) BufferSize));
+            _numPages = Convert.ToInt32(Math.Ceiling((double) _waveformSize / BufferSize));
             // should never happen
             if (_numPages <= 0)
             {
@@ -940,9 +940,8 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 
         private void SetSampleWidthOfBerController(SampleWidth val)
         {
-            SampleWidth mSw = val;
             // Unlisted enum values leave the BER controller setting unchanged.
-            switch (mSw)
+            switch (val)
             {
                 case  SampleWidth.Four:
                     _berController.SampleWidth = 4; break;
@@ -969,8 +968,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
         
         private void SetOverSamplingRatioOfBerController(OverSamplingRatio val)
         {
-            OverSamplingRatio mOsr = val;
-            switch (mOsr)
+            switch (val)
             {
                 case  OverSamplingRatio.Two:
                     _berController.OverSamplingRatio = 2; break;
@@ -982,8 +980,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 
         private void SetOverSamplingRatioOfVsaController(OverSamplingRatio val)
         {
-            OverSamplingRatio mOsr = val;
-            switch (mOsr)
+            switch (val)
             {
                 case OverSamplingRatio.Two:
                     VsaController.Instance.OverSamplingRatio = 2;

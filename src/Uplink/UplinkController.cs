@@ -193,10 +193,10 @@ namespace Agilent.BasebandStudio.N5103.Uplink
         // Handles return of UplinkCaptureCompleteHandler Invoke
         private void ULResultsReturned(IAsyncResult iar)
         {
-            UplinkCaptureCompleteHandler aDelg = (UplinkCaptureCompleteHandler)iar.AsyncState;
+            UplinkCaptureCompleteHandler listener = (UplinkCaptureCompleteHandler)iar.AsyncState;
             // EndInvoke must be called for every BeginInvoke. It rethrows any exception the
             // listener raised, and here that happens on a thread-pool thread.
-            aDelg.EndInvoke(iar);
+            listener.EndInvoke(iar);
         }
 
 #endregion Uplink Capture Complete Event Handling
@@ -520,7 +520,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
             if (FramePackingOption.Packed == this._m.FramePacking)
             {
                 int maxSWLinkRate = 480;
-                int macSW = 2 * (int)this._m.SampleWidth * (int)this._m.OverSamplingRatio;
+                int carrierBits = 2 * (int)this._m.SampleWidth * (int)this._m.OverSamplingRatio;
                 Rate baudRate = _hgController.LinkRate;
 
                 if (baudRate == Rate.FullRate)
@@ -533,7 +533,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                 }
                 // The integer division truncates before Floor. At full rate with 32 bits this
                 // gives min(24, 120 / 32 = 3) - 1, so the highest allowed AxC is 2.
-                int maxAxc = (int)Math.Min(24, Math.Floor((double)(maxSWLinkRate / macSW)));
+                int maxAxc = (int)Math.Min(24, Math.Floor((double)(maxSWLinkRate / carrierBits)));
                 maxAxc -= 1;
                 System.Console.WriteLine("Rate = " + baudRate + ", SW = " + this._m.SampleWidth + ", OSR = " + this._m.OverSamplingRatio + ", max = " + maxAxc);
                 if (this._m.AntennaCarrierID > maxAxc)

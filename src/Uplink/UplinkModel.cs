@@ -10,16 +10,15 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 	/// All of the uplink data
 	/// Serializable to save/load the state of the uplink
 	/// </summary>
-	public
-		class UplinkModel : Model
+	public class UplinkModel : Model
 	{
 		private bool _operatingState = false;
 		private int _carrier = 0;
 		private string _fileName = "";
 		private long _numSamples = 4000000L;
-		private SampleWidth _sampleWidth = Agilent.BasebandStudio.N5103.Uplink.SampleWidth.Eight;
-		private OverSamplingRatio _overSamplingRatio = Agilent.BasebandStudio.N5103.Hardware.OverSamplingRatio.Eight;
-		private FramePackingOption _framePackingOption = Agilent.BasebandStudio.N5103.Uplink.FramePackingOption.Packed;
+		private SampleWidth _sampleWidth = SampleWidth.Eight;
+		private OverSamplingRatio _overSamplingRatio = OverSamplingRatio.Eight;
+		private FramePackingOption _framePackingOption = FramePackingOption.Packed;
 		private int _wordAddress = 1;
 		private int _bitAddress = 0;
 		private DestinationTypeEnum _destination = DestinationTypeEnum.Hdd;
@@ -29,9 +28,7 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 		/// </summary>
 		public UplinkModel()
 		{
-			char dirSeparator = System.IO.Path.DirectorySeparatorChar;
-			string dirSeparatorStr = dirSeparator.ToString();
-			_fileName = System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + dirSeparatorStr + "N5120.bin";
+			_fileName = System.Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + Path.DirectorySeparatorChar + "N5120.bin";
 		}
 		/// <summary>
 		/// Replaces every setting with those of another UplinkModel, then raises one LoadComplete
@@ -173,8 +170,8 @@ namespace Agilent.BasebandStudio.N5103.Uplink
 				ModelHasChanged( this, new UplinkEventArgs( UplinkParam.DestinationType ) );
 			}
 		}
-		#region Enumerations
 	}
+	#region Enumerations
 	/// <summary>
 	/// The numeric values are fixed, so keep them stable if the enum is stored or compared as an
 	/// integer.

@@ -58,6 +58,8 @@ namespace Agilent.BasebandStudio.N5103.Uplink
             _m.OnModelChanged += new ModelChangedHandler (_m_OnModelChanged);
 #pragma warning restore 0618
             ((Hdd) _curDest).OnHddComplete += new HddCompleteHandler(OnCaptureCompleteEvent);
+            // The BER controller is shared by every BER selection, so it is subscribed once here.
+            _berController.OnBerComplete += new BerCompleteHandler(OnCaptureCompleteEvent);
         }
 
         /// <summary>
@@ -624,10 +626,6 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                 _hgController.StreamOutput = PVD_Mask.StreamingOn;
                 _hgController.StreamOutput = PVD_Mask.StreamingOff;                
 
-                // The BER controller is shared, so an earlier subscription is dropped first.
-                ((BerController)_curDest).OnBerComplete -= new BerCompleteHandler(OnCaptureCompleteEvent);
-                ((BerController)_curDest).OnBerComplete += new BerCompleteHandler(OnCaptureCompleteEvent);
-
                 // Pushes the current OSR and width into the BER controller, since it keeps its own
                 // copies.
                 SetOverSamplingRatioOfBerController(OverSamplingRatio);
@@ -683,9 +681,6 @@ namespace Agilent.BasebandStudio.N5103.Uplink
                         this._m.DestinationType = DestinationTypeEnum.Ber;
                         _curDest = _berController;
                         _hgController.StreamOutput = PVD_Mask.StreamingOn;
-
-                        ((BerController)_curDest).OnBerComplete -= new BerCompleteHandler(OnCaptureCompleteEvent);
-                        ((BerController)_curDest).OnBerComplete += new BerCompleteHandler(OnCaptureCompleteEvent);
                     }
                     else
                     {
